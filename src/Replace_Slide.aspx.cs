@@ -85,9 +85,9 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
         }
     }
 
-    protected ASP.global_asax ApplicationInstance
+    protected HttpApplication ApplicationInstance
     {
-        get { return (ASP.global_asax)this.Context.ApplicationInstance; }
+        get { return this.Context.ApplicationInstance; }
     }
 
     #endregion
@@ -417,7 +417,8 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
             logUploadStep(uploadLogFilePath, "Bitmap start...");
             string bmpFilePath = string.Format(bmpFilePathFormatString, slideCount);
             using (Bitmap bitmap = slide.GetThumbnail(1, 1))
-                bitmap.Save(bmpFilePath, ImageFormat.Png);
+            using (var bmpFile = File.Create(bmpFilePath))
+                bitmap.Save(bmpFile, ImageFormat.Png);
             logUploadStep(uploadLogFilePath, "Bitmap end...");
 
             presSlide.TempThumbnailFilePath = bmpFilePath;
@@ -538,6 +539,8 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
             int presentationID = int.Parse(CurrentPres.Value);
             string currentPath = currentPresFolder + CSCPresentation10.Instance().GetByPrimaryKey(presentationID).PresentationFile;
             CESlide10s replacedSlides = CSCSlide10.Instance().GetByForeignKey(presentationID, 0);
+            // Only the slides left out can be replaced (their rows taken by replacements) or dropped
+            replacedSlides.RemoveAll(slide => presSlides.Any(preson => preson.SlideID == slide.SlideID));
 
             PresentationEx current = new PresentationEx(currentPath);
             PresentationEx replacements = null;
@@ -578,17 +581,6 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                             File.Delete(PRESENTATION_FILE_PATH_BASE + "version_" + version + "_" + fileName);
 
                         File.Move(PRESENTATION_FILE_PATH_BASE + fileName, PRESENTATION_FILE_PATH_BASE + "version_" + version + "_" + fileName);
-                    }
-                    else
-                    {
-                        for (int j = 0; j < replacedSlides.Count; j++)
-                        {
-                            if (moveSlide.SlideID == replacedSlides[j].SlideID)
-                            {
-                                replacedSlides.Remove(replacedSlides[j]);
-                                j--;
-                            }
-                        }
                     }
 
                     newPres.Slides.InsertClone(preson.Position, move);
@@ -658,11 +650,13 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
 
                     Bitmap bitmap = newPres.Slides[position].GetThumbnail(1, 1) as Bitmap;
                     string fileName = result.SlideID + ".png";
-                    bitmap.Save(PRESENTATION_FILE_PATH_BASE + fileName, ImageFormat.Png);
+                    using (var bitmapFile = File.Create(PRESENTATION_FILE_PATH_BASE + fileName))
+                        bitmap.Save(bitmapFile, ImageFormat.Png);
 
                     var slideText = CSCSlideText10.Instance().GetByForeignKey(result.SlideID).Count > 0 ? CSCSlideText10.Instance().GetByForeignKey(result.SlideID).First() : new CESlideText10();
                     slideText.SlideID = result.SlideID;
                     slideText.Keywords = result.Tags;
+                    slideText.Text = "";
 
                     TextFrameEx[] textFrames = PresentationScanner.GetAllTextFrames(newPres, false);
                     for (int ss = textFrames.Length - 1; ss >= 0; ss--)

@@ -518,8 +518,9 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
             // Create the slide preview thumbnail file
             var currentThumbnailFilePath = string.Format(thumbnailFileNamePattern, presentationSlideNo);
             using (var thumbnailImage = slide.GetThumbnail(1.0f, 1.0f))
+            using (var thumbnailFile = File.Create(currentThumbnailFilePath))
             {
-                thumbnailImage.Save(currentThumbnailFilePath, ImageFormat.Png);
+                thumbnailImage.Save(thumbnailFile, ImageFormat.Png);
                 tempFilesPath.Add(currentThumbnailFilePath);
             }
 
