@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using System.Web.Security;
 using System.Web.UI;
 
@@ -22,8 +23,7 @@ public class BasePage : Page
         base.OnInit(e);
         if (this.CheckUser && !this.Request.IsAuthenticated)
         {
-            FormsAuthentication.RedirectToLoginPage();
-            this.Response.End();
+            this.Response.Redirect(FormsAuthentication.LoginUrl + "?ReturnUrl=" + HttpUtility.UrlEncode(this.Request.RawUrl), true);
         }
     }
 
