@@ -14,7 +14,7 @@ namespace Project10.Service.Client.Generated
 {
     /// <summary>
     /// Base of the service clients: a singleton over one table of the site's SQLite database
-    /// (DatabaseFile in the settings; DatabaseSchema is applied when the file is new).
+    /// (DatabaseFile in the settings; DatabaseSchema is applied when the database is new).
     /// </summary>
     public abstract class CSCBase<TService, TItem, TList>
         where TService : new()
@@ -130,15 +130,16 @@ namespace Project10.Service.Client.Generated
 
         private static SqliteConnection Open(NameValueCollection settings)
         {
-            var path = HostingEnvironment.MapPath(settings["DatabaseFile"]);
-            var isNew = !File.Exists(path);
-            var connection = new SqliteConnection("Data Source=" + path);
+            var connection = new SqliteConnection("Data Source=" + HostingEnvironment.MapPath(settings["DatabaseFile"]));
             connection.Open();
-            if (isNew)
+            using (var tables = Command(connection, "SELECT count(*) FROM sqlite_master"))
             {
-                using (var command = Command(connection, File.ReadAllText(HostingEnvironment.MapPath(settings["DatabaseSchema"]))))
+                if (Convert.ToInt32(tables.ExecuteScalar()) == 0)
                 {
-                    command.ExecuteNonQuery();
+                    using (var command = Command(connection, File.ReadAllText(HostingEnvironment.MapPath(settings["DatabaseSchema"]))))
+                    {
+                        command.ExecuteNonQuery();
+                    }
                 }
             }
             return connection;
