@@ -31,8 +31,8 @@ public class UploadTests
     public async Task CategoriesAreChosenAndRemovedKeepingTypedValues()
     {
         var name = "Category " + Guid.NewGuid();
-        var id = Site.Insert("INSERT INTO PresenterCategory10 (Name, Active, PresentationType10ID) VALUES (@p0, 1, 1)", name);
         var site = new Site();
+        var id = Site.Insert("INSERT INTO PresenterCategory10 (Name, Active, PresentationType10ID) VALUES (@p0, 1, 1)", name);
         await site.Get(Page);
         Assert.Contains(">" + name + "</option>", site.Html);
 
@@ -51,8 +51,8 @@ public class UploadTests
     [Fact]
     public async Task UploadRefusesMissingOrWrongFiles()
     {
-        var count = Site.Scalar("SELECT count(*) FROM Presentation10");
         var site = new Site();
+        var count = Site.Scalar("SELECT count(*) FROM Presentation10");
         foreach (var page in new[] { Page, Site.Pages + "Replace_Slide.aspx?PID=0&SID=0" })
         {
             await site.Get(page);
@@ -69,8 +69,8 @@ public class UploadTests
     [Fact]
     public async Task UploadStoresPresentationSlidesFilesAndCategories()
     {
-        var category = Site.Insert("INSERT INTO PresenterCategory10 (Name, Active, PresentationType10ID) VALUES (@p0, 1, 1)", "Upload " + Guid.NewGuid());
         var site = new Site();
+        var category = Site.Insert("INSERT INTO PresenterCategory10 (Name, Active, PresentationType10ID) VALUES (@p0, 1, 1)", "Upload " + Guid.NewGuid());
         await site.Get(Page);
         await site.Post(new() { ["__EVENTTARGET"] = "ddlCategories", ["ddlCategories"] = category.ToString(), ["tbTags"] = "red,green" });
         var filesBefore = Directory.Exists(Site.Slides) ? Directory.GetFileSystemEntries(Site.Slides) : new string[0];
