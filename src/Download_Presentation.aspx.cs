@@ -76,7 +76,7 @@ public partial class modules_UserControls_home_private_10_Download_Presentation 
         Dictionary<string, int> presentationUrlLookupTable = new Dictionary<string, int>();
 
         string presentationName = ((CEUserPresentation10)CSCUserPresentation10.Instance().GetByPrimaryKey(_UserPresID)).Name;
-        string presentationFilePath = PRESENTATION_FILE_PATH_BASE + presentationName + ".pptx";
+        string presentationFilePath = PRESENTATION_FILE_PATH_BASE + Path.GetFileName(presentationName) + ".pptx";
         int index = 0;
         string url;
         foreach (var presentation in presentations)
@@ -133,7 +133,7 @@ public partial class modules_UserControls_home_private_10_Download_Presentation 
             }
             if (curSlide == null || curPresentation == null)
             {
-                return;
+                continue;
             }
 
             uint slideId = uint.Parse(curSlide.Name);
