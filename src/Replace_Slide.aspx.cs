@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Web;
 using System.Web.Profile;
+using System.Web.Security;
 using System.Web.UI.HtmlControls;
 using System.Collections.Generic;
 using System.IO;
@@ -116,7 +117,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                 String serializedData = CUtils.GetFormValueForControl(hdData);
                 if (CLibraryUtils.ForceString(serializedData) != "")
                 {
-                    m_editItem = CLibraryUtils.Deserialize<CEPresentation10>(serializedData);
+                    m_editItem = CLibraryUtils.Deserialize<CEPresentation10>(Encoding.UTF8.GetString(MachineKey.Unprotect(Convert.FromBase64String(serializedData), "hdData")));
                 }
 
                 if (m_editItem == null)
@@ -277,7 +278,18 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
             UploadFile.SaveAs(filepath);
 
             // Parse the uploaded file
-            parsePresentationFile(presentationDirectory, filepath);
+            try
+            {
+                parsePresentationFile(presentationDirectory, filepath);
+            }
+            catch (Exception)
+            {
+                // The file could not be read as a presentation: remove it and the slide thumbnails made from it
+                foreach (string bmpFilePath in Directory.GetFiles(presentationDirectory, fileName + "_*.png"))
+                    CUtils.DeleteFile(bmpFilePath);
+                CUtils.DeleteFile(filepath);
+                ScriptExecute("ValidationError", "parent_util_alert('" + CUtils.JSEncodeV2("The presentation upload has failed, there may be an issue with one of the slides.") + "', 'Upload failure.');", true);
+            }
         }
         else
         {
@@ -457,14 +469,14 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
 
         // Save the presentation again with the updated keywords
         logUploadStep(uploadLogFilePath, "Post process..." + Environment.NewLine);
-        string pptxFilePath = string.Format("{0}\\{1}\\{1}.pptx", PresentationDirectoryPath, EditItem.PresentationID);
+        string pptxFilePath = string.Format("{0}\\{1}\\{2}.pptx", PresentationDirectoryPath, EditItem.PresentationID, Path.GetFileNameWithoutExtension(filePath));
 
         CUtils.CreateDirectory(PresentationDirectoryPath + EditItem.PresentationID);
         pres.Save(pptxFilePath, SaveFormat.Pptx);
         pres = null;
 
         // Reset the presentation path
-        EditItem.PresentationFile = string.Format("{0}/{0}.pptx", EditItem.PresentationID);
+        EditItem.PresentationFile = string.Format("{0}/{1}.pptx", EditItem.PresentationID, Path.GetFileNameWithoutExtension(filePath));
 
         foreach (var slide in EditItem.PresentationSlides)
         {
@@ -548,7 +560,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
             newPres.Slides.RemoveAt(0);
 
             if (filesChanged)
-                replacements = new PresentationEx(currentPresFolder + "0\\0.pptx");
+                replacements = new PresentationEx(currentPresFolder + EditItem.PresentationFile);
 
             int totalCount = 0;
 
@@ -573,8 +585,8 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                     if (versions.Count > 0)
                     {
                         // Get the highest version
-                        int version = versions.Where(x => x.Version > x.Version).Count() == 0 ?
-                                            1 : versions.Where(x => x.Version > x.Version).First().Version.Value;
+                        int version = versions.Where(x => x.Version != null).Count() == 0 ?
+                                            1 : versions.Max(x => x.Version).Value;
 
                         // Overwrite an existing file for this version
                         if (File.Exists(PRESENTATION_FILE_PATH_BASE + "version_" + version + "_" + fileName))
@@ -602,14 +614,15 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
 
                     newPres.Slides.InsertClone(preson.Position, addSlide);
 
-                    if (totalCount < replacedSlides.Count)
+                    if (replacedSlides.Count > 0)
                     {
-                        replacedSlides[totalCount].Name = replacementSlide.Name;
-                        replacementSlide.UsedCount = replacedSlides[totalCount].UsedCount;
-                        replacementSlide.Downvotes = replacedSlides[totalCount].Downvotes;
-                        replacementSlide.Upvotes = replacedSlides[totalCount].Upvotes;
-                        replacementSlide.Tags = replacedSlides[totalCount].Tags;
-                        orderResult.Insert(totalCount, replacedSlides[totalCount]);
+                        replacedSlides[0].Name = replacementSlide.Name;
+                        replacementSlide.UsedCount = replacedSlides[0].UsedCount;
+                        replacementSlide.Downvotes = replacedSlides[0].Downvotes;
+                        replacementSlide.Upvotes = replacedSlides[0].Upvotes;
+                        replacementSlide.Tags = replacedSlides[0].Tags;
+                        orderResult.Insert(totalCount, replacedSlides[0]);
+                        replacedSlides.RemoveAt(0);
                     }
                     else
                         orderResult.Insert(totalCount, replacementSlide);
@@ -652,6 +665,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                     string fileName = result.SlideID + ".png";
                     using (var bitmapFile = File.Create(PRESENTATION_FILE_PATH_BASE + fileName))
                         bitmap.Save(bitmapFile, ImageFormat.Png);
+                    bitmap.Dispose();
 
                     var slideText = CSCSlideText10.Instance().GetByForeignKey(result.SlideID).Count > 0 ? CSCSlideText10.Instance().GetByForeignKey(result.SlideID).First() : new CESlideText10();
                     slideText.SlideID = result.SlideID;
@@ -809,7 +823,8 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
 
     private void saveSerializeData()
     {
-        hdData.Value = CLibraryUtils.Serialize<CEPresentation10>(EditItem);
+        // Protected from changes on the client, as the replacement file's path is read back from it
+        hdData.Value = Convert.ToBase64String(MachineKey.Protect(Encoding.UTF8.GetBytes(CLibraryUtils.Serialize<CEPresentation10>(EditItem)), "hdData"));
     }
 
     private void saveSlideKeywords()
@@ -830,6 +845,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
         catch (Exception)
         {
             ScriptExecute("SaveError", "parent_util_alert('" + CUtils.JSEncodeV2("An unexpected error has occurred while processing your request. Please try again.") + "', 'Error');", true);
+            return;
         }
         ScriptExecute("ClosePopup", "closePopup(true);", true);
     }

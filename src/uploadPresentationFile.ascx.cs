@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
+using System.Web.Security;
 using Welravia.Web;
 using Welravia.Web.Utils;
 using Project10.Business.Entities;
@@ -159,7 +160,7 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
 
                 if (CLibraryUtils.ForceString(serializedItem) != "")
                 {
-                    this.m_editItem = CLibraryUtils.Deserialize<CEPresentation10>(serializedItem);
+                    this.m_editItem = CLibraryUtils.Deserialize<CEPresentation10>(Encoding.UTF8.GetString(MachineKey.Unprotect(Convert.FromBase64String(serializedItem), "hdData")));
                 }
 
                 if (this.m_editItem == null)
@@ -369,7 +370,21 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
             // Save the user file upload to the local server
             this.UploadFile.SaveAs(filePath);
 
-            return this.parsePresentationFile(rootDirectoryPath, filePath);
+            try
+            {
+                return this.parsePresentationFile(rootDirectoryPath, filePath);
+            }
+            catch (Exception)
+            {
+                // The file could not be read as a presentation: remove it and the slide thumbnails made from it
+                foreach (var thumbnailFilePath in Directory.GetFiles(rootDirectoryPath, presentationFileGuid + "_*.png"))
+                {
+                    CUtils.DeleteFile(thumbnailFilePath);
+                }
+                CUtils.DeleteFile(filePath);
+                this.ScriptExecute("ValidationError", string.Format("parent_util_alert('{0}', 'Upload failure.');", CUtils.JSEncodeV2("The presentation upload has failed, there may be an issue with one of the slides.")));
+                return true;
+            }
         }
         else
         {
@@ -851,11 +866,11 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
     }
 
     /// <summary>
-    /// Save the serialized item for post back processing
+    /// Save the serialized item, protected from changes on the client, for post back processing
     /// </summary>
     private void saveSerializeData()
     {
-        this.hdData.Value = CLibraryUtils.Serialize<CEPresentation10>(this.EditItem);
+        this.hdData.Value = Convert.ToBase64String(MachineKey.Protect(Encoding.UTF8.GetBytes(CLibraryUtils.Serialize<CEPresentation10>(this.EditItem)), "hdData"));
     }
 
     /// <summary>
@@ -881,6 +896,7 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
         catch (Exception)
         {
             this.ScriptExecute("SaveError", string.Format("parent_util_alert('{0}', 'Error');", CUtils.JSEncodeV2("An unexpected error has occurred while processing your request. Please try again.")));
+            return;
         }
         this.ScriptExecute("ClosePopup", "closePopup(true);");
     }

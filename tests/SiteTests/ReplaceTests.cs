@@ -73,7 +73,8 @@ public class ReplaceTests
     {
         await Open();
         await UploadReplacements();
-        Assert.Equal(new[] { "New One", "New Two" }, Site.ReadSlides(Path.Combine(Site.Slides, "0", "0.pptx")).Select(s => s.Text));
+        var upload = Regex.Match(m_site.Html, "slides/([^_']*)_0.png").Groups[1].Value;
+        Assert.Equal(new[] { "New One", "New Two" }, Site.ReadSlides(Path.Combine(Site.Slides, "0", upload + ".pptx")).Select(s => s.Text));
         Assert.Equal(new[] { "_256", "_257" }, ListedSlides(m_site.Html, "replacementSortable"));
         await AssertThumbnailsLoad(m_site.Html, "replacementSortable");
         Assert.Equal(3, ListedSlides(m_site.Html, "presSortable").Length);
@@ -83,7 +84,10 @@ public class ReplaceTests
     public async Task SaveReordersTheSlides()
     {
         await Open();
+        // B is in users' presentations at versions 2 and 3: its old thumbnail is kept under the highest
+        Site.Insert("INSERT INTO SlideUserPresentation10 (SlideID, UserPresentationID, SortOrder, Version) VALUES (@p0, 0, 1, 2), (@p0, 0, 2, 3)", m_slides[1]);
         await SaveAndCheck("C,A,B", "Gamma slide", "Alpha slide", "Beta slide");
+        Assert.True(File.Exists(Path.Combine(Site.Slides, "version_3_" + m_slides[1] + ".png")));
         await m_site.Get(m_site.Url);
         await SaveAndCheck("B,C,A", "Beta slide", "Gamma slide", "Alpha slide");
         Assert.Equal(m_slides.OrderBy(s => s), Site.Rows("SELECT SlideID FROM Slide10 WHERE PresentationID = @p0 ORDER BY SlideID", m_presentationID).Select(r => r[0]));
@@ -94,6 +98,10 @@ public class ReplaceTests
     {
         await Open();
         await UploadReplacements();
+        // another user uploading meanwhile leaves this upload's replacements alone
+        var other = new Site();
+        await other.Get(m_site.Url);
+        await other.Post(new() { ["hdPostBackClientID"] = "clUpload" }, Path.Combine(Site.Data, "deck.pptx"));
         await SaveAndCheck("_256,B,C,_257", "New One", "Beta slide", "Gamma slide", "New Two");
     }
 
@@ -103,5 +111,6 @@ public class ReplaceTests
         await Open();
         await UploadReplacements();
         await SaveAndCheck("A,_256,C", "Alpha slide", "New One", "Gamma slide");
+        Assert.Equal(m_slides, Site.Rows("SELECT SlideID FROM Slide10 WHERE PresentationID = @p0 ORDER BY SlideID", m_presentationID).Select(r => r[0]));
     }
 }

@@ -49,10 +49,11 @@ public class UploadTests
     }
 
     [Fact]
-    public async Task UploadRefusesMissingOrWrongFiles()
+    public async Task UploadRefusesMissingWrongOrBrokenFiles()
     {
         var site = new Site();
         var count = Site.Scalar("SELECT count(*) FROM Presentation10");
+        var files = Directory.Exists(Site.Slides) ? Directory.GetFileSystemEntries(Site.Slides).OrderBy(f => f) : Enumerable.Empty<string>();
         foreach (var page in new[] { Page, Site.Pages + "Replace_Slide.aspx?PID=0&SID=0" })
         {
             await site.Get(page);
@@ -62,8 +63,13 @@ public class UploadTests
             await site.Get(page);
             await site.Post(new() { ["hdPostBackClientID"] = "clUpload" }, Path.Combine(Site.Data, "make_pptx.py"), "text/plain");
             Assert.Contains("parent_util_alert('The uploaded file is not allowed.", site.Html);
+
+            await site.Get(page);
+            await site.Post(new() { ["hdPostBackClientID"] = "clUpload" }, Path.Combine(Site.Data, "make_pptx.py"));
+            Assert.Contains("parent_util_alert('The presentation upload has failed", site.Html);
         }
         Assert.Equal(count, Site.Scalar("SELECT count(*) FROM Presentation10"));
+        Assert.Equal(files, Directory.GetFileSystemEntries(Site.Slides).OrderBy(f => f));
     }
 
     [Fact]
