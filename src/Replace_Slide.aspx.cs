@@ -585,8 +585,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                     if (versions.Count > 0)
                     {
                         // Get the highest version
-                        int version = versions.Where(x => x.Version != null).Count() == 0 ?
-                                            1 : versions.Max(x => x.Version).Value;
+                        int version = versions.Max(x => x.Version) ?? 1;
 
                         // Overwrite an existing file for this version
                         if (File.Exists(PRESENTATION_FILE_PATH_BASE + "version_" + version + "_" + fileName))
