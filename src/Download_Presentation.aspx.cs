@@ -75,7 +75,7 @@ public partial class modules_UserControls_home_private_10_Download_Presentation 
         Dictionary<int, PresentationEx> presentationLookupTable = new Dictionary<int, PresentationEx>();
         Dictionary<string, int> presentationUrlLookupTable = new Dictionary<string, int>();
 
-        string presentationName = ((CEUserPresentation10)CSCUserPresentation10.Instance().GetByPrimaryKey(_UserPresID)).Name;
+        string presentationName = CSCUserPresentation10.Instance().GetByPrimaryKey(_UserPresID).Name;
         string presentationFilePath = PRESENTATION_FILE_PATH_BASE + Path.GetFileName(presentationName) + ".pptx";
         int index = 0;
         string url;
@@ -143,13 +143,10 @@ public partial class modules_UserControls_home_private_10_Download_Presentation 
             }
             SlideEx curSlideEx = presentationLookupTable[slideUserPresentation.SlideUserPresentationID].GetSlideById(slideId);
 
-            MasterSlideEx tmpMasterSlide = curSlideEx.LayoutSlide.MasterSlide;
-
             MasterSlideExCollection destMasters = result.Masters;
-            int idx = destMasters.AddClone(tmpMasterSlide);
+            int idx = destMasters.AddClone(curSlideEx.LayoutSlide.MasterSlide);
 
-            SlideExCollection slides1 = result.Slides;
-            slides1.AddClone(curSlideEx, destMasters[idx]);
+            result.Slides.AddClone(curSlideEx, destMasters[idx]);
         }
 
         result.Save(presentationFilePath, SaveFormat.Pptx);
