@@ -692,7 +692,7 @@ public class modules_UserControls_home_private_10_uploadPresentationFile : BaseP
     {
         //Handle data source binding for category selection DDL ASCX
         var categories = this.PresenterCategories.Where(x => !this.EditItem.PresentationCategories.Any(o => o.CategoryID == x.CategoryID));
-        CUtils.BindDropdownList(this.ddlCategories, categories, CUtils.GetPropertyName<CEPresenterCategory10>(o => o.Name), CUtils.GetPropertyName<CEPresenterCategory10>(o => (Int32)o.CategoryID), this.ddlCategories.SelectedValue, true, "-- Select a Category --", Convert.ToInt32(0).ToString());
+        CUtils.BindDropdownList(this.ddlCategories, categories, CUtils.GetPropertyName<CEPresenterCategory10>(o => o.Name), CUtils.GetPropertyName<CEPresenterCategory10>(o => o.CategoryID), this.ddlCategories.SelectedValue, true, "-- Select a Category --", "0");
         //Build html for selected categories
         var presentationCategories = new StringBuilder();
 
