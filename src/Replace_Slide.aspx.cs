@@ -187,7 +187,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
         }
     }
 
-    public bool IsUploadStep { get { return EditItem.PresentationID == 0; } }
+    public bool IsUploadStep { get { return EditItem.PresentationID == DEBUG_PRESENTATION_ID; } }
 
     // Used for debugging uploaded presentation
     private string m_log = null;
@@ -545,14 +545,13 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
 
             /* Second Scan through the updated slides and save them into project directory */
 
-            string currentDir = PresentationDirectoryPath;
-            string currentPresFolder = String.Format("{0}", currentDir);
+            string currentPresFolder = PresentationDirectoryPath;
 
             int presentationID = int.Parse(CurrentPres.Value);
             string currentPath = currentPresFolder + CSCPresentation10.Instance().GetByPrimaryKey(presentationID).PresentationFile;
             CESlide10s replacedSlides = CSCSlide10.Instance().GetByForeignKey(presentationID, 0);
             // Only the slides left out can be replaced (their rows taken by replacements) or dropped
-            replacedSlides.RemoveAll(slide => presSlides.Any(preson => preson.SlideID == slide.SlideID));
+            replacedSlides.RemoveAll(slide => presSlides.Any(presSlide => presSlide.SlideID == slide.SlideID));
 
             PresentationEx current = new PresentationEx(currentPath);
             PresentationEx replacements = null;
@@ -569,17 +568,17 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
             // so we can update the database properly
             List<CESlide10> orderResult = new List<CESlide10>(sorted.Length);
 
-            foreach (SlideOrganizer preson in presSlides)
+            foreach (SlideOrganizer presSlide in presSlides)
             {
-                if (preson.SlideID != null)
+                if (presSlide.SlideID != null)
                 {
                     //  Replace the slides that we care about first
-                    var moveSlide = CSCSlide10.Instance().GetByPrimaryKey(preson.SlideID.Value);
+                    var moveSlide = CSCSlide10.Instance().GetByPrimaryKey(presSlide.SlideID.Value);
 
                     SlideEx move = current.GetSlideById(uint.Parse(moveSlide.Name));
 
                     // Determine if we have a version present for this slide
-                    var versions = CSCSlideUserPresentation10.Instance().GetByForeignKey(preson.SlideID.Value, 0);
+                    var versions = CSCSlideUserPresentation10.Instance().GetByForeignKey(presSlide.SlideID.Value, 0);
                     string fileName = moveSlide.SlideID + ".png";
 
                     if (versions.Count > 0)
@@ -594,24 +593,24 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                         File.Move(PRESENTATION_FILE_PATH_BASE + fileName, PRESENTATION_FILE_PATH_BASE + "version_" + version + "_" + fileName);
                     }
 
-                    newPres.Slides.InsertClone(preson.Position, move);
+                    newPres.Slides.InsertClone(presSlide.Position, move);
                     moveSlide.Name = move.SlideId.ToString();
 
                     orderResult.Insert(totalCount, moveSlide);
                 }
-                else if (preson.newSlideID != null)
+                else if (presSlide.newSlideID != null)
                 {
-                    var addSlide = replacements.GetSlideById(preson.newSlideID.Value);
+                    var addSlide = replacements.GetSlideById(presSlide.newSlideID.Value);
 
                     CESlide10 replacementSlide = new CESlide10();
-                    replacementSlide.Name = preson.newSlideID.ToString();
+                    replacementSlide.Name = presSlide.newSlideID.ToString();
                     replacementSlide.PresentationID = presentationID;
                     replacementSlide.UsedCount = 0;
                     replacementSlide.Downvotes = 0;
                     replacementSlide.Upvotes = 0;
                     replacementSlide.Tags = "";
 
-                    newPres.Slides.InsertClone(preson.Position, addSlide);
+                    newPres.Slides.InsertClone(presSlide.Position, addSlide);
 
                     if (replacedSlides.Count > 0)
                     {
@@ -660,7 +659,7 @@ public partial class modules_UserControls_home_private_10_Replace_Slide : BasePa
                         CSCPresentation10.Instance().Save(CAppManager.AppSettings, pres, "Updated Presentation PID: [" + presentationID + "]");
                     }
 
-                    Bitmap bitmap = newPres.Slides[position].GetThumbnail(1, 1) as Bitmap;
+                    Bitmap bitmap = newPres.Slides[position].GetThumbnail(1, 1);
                     string fileName = result.SlideID + ".png";
                     using (var bitmapFile = File.Create(PRESENTATION_FILE_PATH_BASE + fileName))
                         bitmap.Save(bitmapFile, ImageFormat.Png);
